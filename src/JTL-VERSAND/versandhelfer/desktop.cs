@@ -78,7 +78,7 @@ internal sealed class VersandhelferWindow : Form
             if (runtimeMissing)
             {
                 status.Text = "Microsoft WebView2 wird eingerichtet …";
-                await Task.Run(new Action(InstallWebViewRuntime));
+                await Task.Run(InstallWebViewRuntime);
             }
             if (closing) return;
 
